@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.CodeDom;
 using NetFluid;
-using NetFluid.Base;
-using LumiSoft.Net.Mime;
 using LumiSoft.Net.Mail;
 
 namespace Mailinator.View

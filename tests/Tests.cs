@@ -75,6 +75,8 @@ public class Tests
 		var response = await Post("", "box", "bob");
 		Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
 		Assert.Equal("/bob", response.Headers.Location.OriginalString);
+		Assert.Equal("/%2Fevil.example", (await Post("", "box", "/evil.example")).Headers.Location.OriginalString);
+		Assert.DoesNotContain("//evil.example", Get("%2Fevil.example"));
 		Assert.Contains("Check your Inbox!", await (await Post("", "box", "")).Content.ReadAsStringAsync());
 	}
 
@@ -112,6 +114,7 @@ public class Tests
 		Assert.DoesNotContain("rich", both);
 		Assert.Contains("<b>rich</b>", Get(box + "/html@test"));
 		Assert.Contains("Empty message", Get(box + "/none@test"));
+		Assert.Contains("Empty message", Get(box + "/missing@test"));
 	}
 
 	[Fact]

@@ -65,7 +65,9 @@ namespace Mailinator
                 foreach (var it in toDelete)
                 {
                     List<MailMessage> trash;
-                    Messages.TryRemove(it.Key, out trash);
+                    lock (Messages)
+                        if (it.Value.Count == 0)
+                            Messages.TryRemove(it.Key, out trash);
                 }
             };
             Cleaner.Start();
@@ -86,6 +88,7 @@ namespace Mailinator
                     //parse message
                     var msg = MailMessage.ParseFromStream(arg.Stream);
 
+                    lock (Messages)
                     foreach (var to in msg.To)
                         foreach (var h in MyHosts)
                             if (to.Domain == h)
@@ -115,7 +118,7 @@ namespace Mailinator
             if (!Messages.TryGetValue(name, out folder))
             {
                 folder = new List<MailMessage>();
-                Messages.TryAdd(name, folder);
+                folder = Messages.GetOrAdd(name, folder);
             }
             return folder;
         }
@@ -133,7 +136,7 @@ namespace Mailinator
 
             if (!string.IsNullOrEmpty(b))
             {
-                redirect("/" + b);
+                redirect("/" + Uri.EscapeDataString(b));
                 return;
             }
 
@@ -147,7 +150,8 @@ namespace Mailinator
 
             if (string.IsNullOrEmpty(msg))
             {
-                render("Mailinator.View.Box", box, folder);
+                lock (folder)
+                    render("Mailinator.View.Box", box, folder);
                 return;
             }
 
@@ -157,11 +161,13 @@ namespace Mailinator
                 lock (folder)
                     folder.RemoveAll(x => x.Id == msg);
 
-                render("Mailinator.View.Box", box, folder);
+                lock (folder)
+                    render("Mailinator.View.Box", box, folder);
                 return;
             }
 
-            render("Mailinator.View.Message", box, folder.FirstOrDefault(x => x.Id == msg));
+            lock (folder)
+                render("Mailinator.View.Message", box, folder.FirstOrDefault(x => x.Id == msg));
         }
 
     }

@@ -9,14 +9,14 @@ namespace Mailinator.View
     {
         public override void Content()
         {
-    print(_____nf_html0); print(args(0)); print(_____nf_html1); print(args(0)); print(_____nf_html2); 
+    print(_____nf_html0); print(Uri.EscapeDataString(args(0))); print(_____nf_html1); print(args(0)); print(_____nf_html2); 
 
                 var m = args(1);
                  print(_____nf_html3); 
-                    if(m.BodyText!=null){
+                    if(m?.BodyText!=null){
                      print(m.BodyText); 
                     }else
-                    if(m.BodyHtml!=null){
+                    if(m?.BodyHtml!=null){
                      print(m.BodyHtml); 
                     }else{
                      print(_____nf_html4);

@@ -29,7 +29,7 @@ namespace Mailinator
                 
             Server = new SMTP_Server
             {
-                Bindings = new[] { new IPBindInfo("localhost", System.Net.IPAddress.Parse("0.0.0.0"), 25, SslMode.None, null) },
+                Bindings = new[] { new IPBindInfo("localhost", System.Net.IPAddress.Any, 25, SslMode.None, null) },
                 MaxConnections = 10,
                 MaxConnectionsPerIP = 1,
                 MaxRecipients = 5,

@@ -117,8 +117,7 @@ namespace Mailinator
             List<MailMessage> folder;
             if (!Messages.TryGetValue(name, out folder))
             {
-                folder = new List<MailMessage>();
-                folder = Messages.GetOrAdd(name, folder);
+                folder = Messages.GetOrAdd(name, new List<MailMessage>());
             }
             return folder;
         }

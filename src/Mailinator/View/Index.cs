@@ -70,7 +70,7 @@ Based on the original idea of <a href=""http://www.mailinator.com"">Mailinator</
         {
 print(@"
 <div><a href=""/");
-print(Html(Uri.EscapeDataString(args(0))));
+print(Uri.EscapeDataString(args(0)));
 print(@""">");
 print(@"<h1>");
 print(Html(args(0)));
@@ -91,7 +91,7 @@ foreach (var msg in args(1))
 {
 print(@"
 <div><a href=""/");
-print(Html(Uri.EscapeDataString(args(0))));
+print(Uri.EscapeDataString(args(0)));
 print(@"/");
 print(Html(msg.Id));
 print(@""">
